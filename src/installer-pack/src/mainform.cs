@@ -29,7 +29,7 @@ internal class MainForm : Form {
   readonly Panel splash;
   WebView2 web;
   string startUrl, status = "正在启动纵途 ERP…";
-  readonly bool popup;            // 弹出窗口不记忆尺寸
+  internal readonly bool popup;   // 弹出窗口不记忆尺寸
   string pendingCompany, pendingUser, pendingPass;
   string fallbackPass;            // 只在进程内存里，进到 ERP 后清掉
   bool serverLoginShown, allowWebLogin;
