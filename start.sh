@@ -11,5 +11,6 @@ cp "$here/stubs/app/launcher.mjs" "$dir/app/"
 ln -sf "$(command -v node)" "$dir/runtime/node.exe"
 [ -f "$dir/config.json" ] || echo '{"frontendPort": 3180, "users": {"admin": "admin"}, "companies": {"acme": "http://127.0.0.1:3180"}}' > "$dir/config.json"
 cd "$dir"
+export PRINONOR_START=${PRINONOR_START:-http://127.0.0.1:3180/start/?app=1}   # 起始站点和更新源也是这个替身
 if [ -n "$DISPLAY" ]; then exec mono SoldeVex.exe; fi
 exec xvfb-run -a -s "-screen 0 1280x800x24" mono SoldeVex.exe

@@ -74,7 +74,11 @@ sealed class Erp : IDisposable
 // Each test: an install folder read as Program.Main reads it, its windows closed afterwards.
 public abstract class Job : IDisposable
 {
-    static Job() { Environment.SetEnvironmentVariable("XDG_DATA_HOME", TempDir()); }   // window.txt and the browser's data stay in the run
+    static Job()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", TempDir());   // window.txt and the browser's data stay in the run
+        StartSite("http://127.0.0.1:" + Erp.FreePort());                 // never the vendor's site
+    }
     public static string TempDir()
     {
         string d = Path.Combine(Path.GetTempPath(), "zongtu-tests", Guid.NewGuid().ToString("N"));
