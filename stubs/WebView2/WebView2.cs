@@ -121,9 +121,10 @@ namespace Microsoft.Web.WebView2.Core {
     }
 
     async void Go(int id, string uri, string html) {
+      if (id != nav) return;                           // 还没开始就被新的导航顶掉了：没有事件
       for (int hop = 0; ; hop++) {
         CoreWebView2NavigationStartingEventArgs s = new CoreWebView2NavigationStartingEventArgs(uri);
-        if (id == nav) NavigationStarting?.Invoke(this, s);
+        NavigationStarting?.Invoke(this, s);
         if (s.Cancel || id != nav) { Done(false, CoreWebView2WebErrorStatus.OperationCanceled); return; }
         Page p = html != null ? new Page { Text = html }
                : uri.StartsWith("about:") || uri.StartsWith("data:") ? new Page { Text = "" }
@@ -145,7 +146,7 @@ namespace Microsoft.Web.WebView2.Core {
       Uri u = new Uri(uri);
       Uri to = u.Host.EndsWith(".localhost") ? new UriBuilder(u) { Host = "127.0.0.1" }.Uri : u;
       HttpWebRequest q = (HttpWebRequest)WebRequest.Create(to);
-      q.Host = u.Authority; q.AllowAutoRedirect = false; q.Proxy = null; q.Timeout = 30000;
+      q.Host = u.Authority; q.AllowAutoRedirect = false; q.Proxy = null;
       string ck = jar.GetCookieHeader(u);
       if (ck.Length > 0) q.Headers["Cookie"] = ck;
       HttpWebResponse r;
