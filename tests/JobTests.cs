@@ -197,14 +197,15 @@ public class JobTests : Job
             File.Copy(typeof(Program).Assembly.Location, exe);
             Directory.CreateDirectory(Path.Combine(site.Dir, "update"));
             File.WriteAllText(Path.Combine(site.Dir, "update", "new.exe"), "the new build");
-            foreach (string version in new[] { "1.0.0.0", "99.0.1" })
+            string other = site.Url.Replace("127.0.0.1", "localhost");        // the same files, but not the start site's address
+            foreach (string[] feed in new[] { new[] { "1.0.0.0", site.Url }, new[] { "99.0.1", other }, new[] { "99.0.1", site.Url } })
             {
                 File.WriteAllText(Path.Combine(site.Dir, "update", "desktop.json"),
-                    "{\"version\": \"" + version + "\", \"url\": \"" + site.Url + "/update/new.exe\"}");
+                    "{\"version\": \"" + feed[0] + "\", \"url\": \"" + feed[1] + "/update/new.exe\"}");
                 var psi = new ProcessStartInfo("mono", "\"" + exe + "\" --update-check") { UseShellExecute = false };
                 psi.EnvironmentVariables["PRINONOR_START"] = site.Url + "/start/?app=1";
                 using (var p = Process.Start(psi)) Assert.True(p.WaitForExit(60000));
-                Assert.Equal(version == "99.0.1", File.ReadAllText(exe) == "the new build");
+                Assert.Equal(feed[0] == "99.0.1" && feed[1] == site.Url, File.ReadAllText(exe) == "the new build");
             }
             Assert.True(File.Exists(exe + ".old"));
         }

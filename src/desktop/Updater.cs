@@ -24,7 +24,7 @@ internal static class Updater
         catch {}
     }
 
-    // 起始站点的 /update/desktop.json：{"version": "x.y.z", "url": "<新的 exe>"}
+    // 起始站点的 /update/desktop.json：{"version": "x.y.z", "url": "<新的 exe，在起始站点本身上>"}
     public static void Run()
     {
         try
@@ -39,6 +39,8 @@ internal static class Updater
             var v = Regex.Match(body, "\"version\"\\s*:\\s*\"(\\d+(?:\\.\\d+){1,3})\"");
             var u = Regex.Match(body, "\"url\"\\s*:\\s*\"([^\"]+)\"");
             if (!v.Success || !u.Success) return;
+            // 只从起始站点本身（协议、主机、端口都一样）下载，别处的地址不认
+            if (new Uri(u.Groups[1].Value).GetLeftPart(UriPartial.Authority) != new Uri(feed).GetLeftPart(UriPartial.Authority)) return;
             if (new Version(v.Groups[1].Value) <= Assembly.GetExecutingAssembly().GetName().Version) return;
 
             // 先下载到旁边的 .new；下完了才动正在跑的 exe：改名成 .old，.new 顶上
