@@ -57,8 +57,8 @@ internal static class Program
         Root = Path.GetDirectoryName(Application.ExecutablePath);
         if (!File.Exists(Path.Combine(Root, "app", "launcher.mjs")))
         {
-            string two = Path.GetDirectoryName(Root);
-            if (File.Exists(Path.Combine(two, "app", "launcher.mjs"))) Root = two;
+            string parent = Path.GetDirectoryName(Root);
+            if (File.Exists(Path.Combine(parent, "app", "launcher.mjs"))) Root = parent;
         }
 
         ReadPort();
@@ -206,10 +206,10 @@ internal static class Program
                 return Mode == "hosted" ? StartSite : "";
         }
         // 托管且带着一次性钥匙 → 直接打开连接设置页
-        string basePath = BaseUrl();
-        if (Mode == "hosted" && SetupKey.Length > 0 && basePath.Length > 0)
-            return basePath + "setup?key=" + SetupKey;
-        return basePath;
+        string baseUrl = BaseUrl();
+        if (Mode == "hosted" && SetupKey.Length > 0 && baseUrl.Length > 0)
+            return baseUrl + "setup?key=" + SetupKey;
+        return baseUrl;
     }
 
     public static string BaseUrl()
