@@ -18,10 +18,10 @@ internal class MainForm : Form {
   [DllImport("dwmapi.dll")] static extern int DwmSetWindowAttribute(IntPtr h, int attr, ref int val, int size);
   struct MARGINS { public int L, R, T, B; }
 
-  static readonly Color Bar = Color.FromArgb(22, 23, 27);
-  static readonly Color Ink = Color.FromArgb(238, 239, 242);
-  static readonly Color Mute = Color.FromArgb(154, 157, 165);
-  static readonly Color Orange = Color.FromArgb(255, 110, 10);
+  internal static readonly Color Bar = Color.FromArgb(22, 23, 27);
+  internal static readonly Color Ink = Color.FromArgb(238, 239, 242);
+  internal static readonly Color Mute = Color.FromArgb(154, 157, 165);
+  internal static readonly Color Orange = Color.FromArgb(255, 110, 10);
   const int TitleH = 46;
   const int Edge = 6;            // 可调大小的边缘宽度
   readonly float S;
@@ -189,9 +189,8 @@ internal class MainForm : Form {
   }
 
   // 异步：请求在工作线程里发，主线程不被一台没响应的服务器冻住
-  async void DoLogin(CoreWebView2 cw, string company, string user, string pass, bool keep = true, string pre = "") {
+  async void DoLogin(CoreWebView2 cw, string company, string user, string pass, bool keep = true, string serverUrl = "") {
     if (company.Length == 0 || user.Length == 0 || pass.Length == 0) { ShowLogin(cw, company, user, "公司名称、账号、密码都要填"); return; }
-    string serverUrl = pre;
     string err = "";
     if (String.IsNullOrEmpty(serverUrl))
       serverUrl = Program.IsCompanyName(company) ? await Task.Run(() => Program.ResolveCompany(company, out err))
@@ -288,7 +287,7 @@ internal class MainForm : Form {
   }
   static string LoginPage(string company, string user, string err) {
     Func<string, string> E = System.Net.WebUtility.HtmlEncode;
-    bool hasServer = Program.Mode == "hosted";
+    bool hosted = Program.Mode == "hosted";
     return
       "<!doctype html><html><head><meta charset='utf-8'>"
       + "<style>body{margin:0;height:100vh;display:flex;align-items:center;justify-content:center;background:radial-gradient(1200px 600px at 30% 70%,rgba(255,110,10,.16),transparent 60%),#131417;color:#eef0f3;font:15px 'Microsoft YaHei UI',sans-serif}"
@@ -307,7 +306,7 @@ internal class MainForm : Form {
       + "<label>密码</label><input id='pw' type='password'>"
       + (String.IsNullOrEmpty(err) ? "" : "<div class='e'>⚠ " + E(err) + "</div>")
       + "<button id='b' type='submit'>登录</button>"
-      + "<div class='l'>" + (hasServer ? "还没有公司？<a onclick=\"chrome.webview.postMessage('create')\">创建公司</a>" : "")
+      + "<div class='l'>" + (hosted ? "还没有公司？<a onclick=\"chrome.webview.postMessage('create')\">创建公司</a>" : "")
       + "<a onclick=\"chrome.webview.postMessage('useaddr')\">用服务器地址连接</a></div>"
       + "</form><script>"
       + "var f=document.getElementById('f');var co=document.getElementById('co'),us=document.getElementById('us'),pw=document.getElementById('pw');"

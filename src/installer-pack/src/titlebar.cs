@@ -6,10 +6,6 @@ using System.Windows.Forms;
 
 // 自绘标题栏：标志、标题、远程模式下的服务器（点一下换服务器），右边最小化 / 最大化 / 关闭
 internal class TitleBar : Control {
-  internal static readonly Color Bar = Color.FromArgb(22, 23, 27);
-  internal static readonly Color Ink = Color.FromArgb(238, 239, 242);
-  internal static readonly Color Mute = Color.FromArgb(154, 157, 165);
-  internal static readonly Color Orange = Color.FromArgb(255, 110, 10);
   static readonly Color Hover = Color.FromArgb(45, 47, 54);
   static readonly Color Red = Color.FromArgb(232, 17, 35);
   const int BtnW = 46;
@@ -20,7 +16,7 @@ internal class TitleBar : Control {
   internal TitleBar(MainForm f) {
     form = f;
     using (Graphics g = f.CreateGraphics()) S = g.DpiX / 96f;
-    BackColor = Bar; DoubleBuffered = true;
+    BackColor = MainForm.Bar; DoubleBuffered = true;
   }
   int Px(float v) { return (int)Math.Round(v * S); }
   Rectangle Btn(int i) { return new Rectangle(Width - Px(BtnW) * (3 - i), 0, Px(BtnW), Height); }
@@ -38,7 +34,7 @@ internal class TitleBar : Control {
       p.AddArc(x, y, 2 * r, 2 * r, 180, 90); p.AddArc(x + size - 2 * r, y, 2 * r, 2 * r, 270, 90);
       p.AddArc(x + size - 2 * r, y + size - 2 * r, 2 * r, 2 * r, 0, 90); p.AddArc(x, y + size - 2 * r, 2 * r, 2 * r, 90, 90);
       p.CloseFigure();
-      using (SolidBrush b = new SolidBrush(Orange)) g.FillPath(b, p);
+      using (SolidBrush b = new SolidBrush(MainForm.Orange)) g.FillPath(b, p);
     }
     float a = x + size * 0.28f, c = x + size * 0.72f, t = y + size * 0.3f, d = y + size * 0.7f;
     using (Pen w = new Pen(Color.White, size * 0.11f) { LineJoin = LineJoin.Round, StartCap = LineCap.Round, EndCap = LineCap.Round })
@@ -51,7 +47,7 @@ internal class TitleBar : Control {
     Logo(g, Px(14), (Height - Px(22)) / 2f, Px(22));
     host = Rectangle.Empty;
     using (Font f = new Font("Microsoft YaHei UI", 13 * S, GraphicsUnit.Pixel))
-    using (SolidBrush ink = new SolidBrush(Ink)) using (SolidBrush mute = new SolidBrush(Mute)) {
+    using (SolidBrush ink = new SolidBrush(MainForm.Ink)) using (SolidBrush mute = new SolidBrush(MainForm.Mute)) {
       SizeF ts = g.MeasureString(form.Text, f);
       g.DrawString(form.Text, f, ink, Px(46), (Height - ts.Height) / 2);
       Uri u;
@@ -65,7 +61,7 @@ internal class TitleBar : Control {
       Rectangle r = Btn(i);
       if (hot == i) using (SolidBrush b = new SolidBrush(i == 2 ? Red : Hover)) g.FillRectangle(b, r);
       float cx = r.X + r.Width / 2f, cy = r.Height / 2f, k = Px(5);
-      using (Pen p = new Pen(Ink, S)) {
+      using (Pen p = new Pen(MainForm.Ink, S)) {
         if (i == 0) g.DrawLine(p, cx - k, cy, cx + k, cy);
         else if (i == 2) { g.DrawLine(p, cx - k, cy - k, cx + k, cy + k); g.DrawLine(p, cx - k, cy + k, cx + k, cy - k); }
         else if (form.WindowState == FormWindowState.Maximized) {       // 还原：两个叠着的框
