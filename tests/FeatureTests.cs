@@ -6,9 +6,9 @@ using System.Linq;
 using System.Windows.Forms;
 using Xunit;
 
-// The jobs of ../shared/design.md, through MainForm and Program as Program.Main joins them,
+// What the program does, through MainForm and Program as Program.Main joins them,
 // with the WebView2 stand-in and stubs/app/launcher.mjs as the servers.
-public class JobTests : Job
+public class FeatureTests : InstallTest
 {
     [Fact]
     public void LocalMode_StartsTheErp_AndOpensItsLogin()

@@ -46,7 +46,7 @@ sealed class Erp : IDisposable
     {
         Port = port > 0 ? port : FreePort();
         Url = "http://127.0.0.1:" + Port;
-        Dir = Job.TempDir();
+        Dir = InstallTest.TempDir();
         File.WriteAllText(Path.Combine(Dir, "config.json"),
             "{\"frontendPort\": " + Port + ", \"users\": {\"admin\": \"pw\"}, \"companies\": {\"acme\": \"" + Url + "\"}}");
         node = Process.Start(new ProcessStartInfo("node", "\"" + Launcher + "\"") { WorkingDirectory = Dir, UseShellExecute = false });
@@ -72,9 +72,9 @@ sealed class Erp : IDisposable
 }
 
 // Each test: an install folder read as Program.Main reads it, its windows closed afterwards.
-public abstract class Job : IDisposable
+public abstract class InstallTest : IDisposable
 {
-    static Job()
+    static InstallTest()
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", TempDir());   // window.txt and the browser's data stay in the run
         StartSite("http://127.0.0.1:" + Erp.FreePort());                 // never the vendor's site

@@ -1,8 +1,8 @@
 using System;
 using Xunit;
 
-// The rules the jobs rest on: where the window opens, what counts as a server address, what stays in the window.
-public class RuleTests : Job
+// The rules the program rests on: where the window opens, what counts as a server address, what stays in the window.
+public class RuleTests : InstallTest
 {
     static void Set(string mode, string server, string key) { Program.Mode = mode; Program.ServerUrl = server; Program.SetupKey = key; }
 
