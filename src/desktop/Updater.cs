@@ -29,7 +29,8 @@ internal static class Updater
     {
         try
         {
-            string feed = new Uri(Program.StartSite).GetLeftPart(UriPartial.Authority) + "/update/desktop.json";
+            string site = new Uri(Program.StartSite).GetLeftPart(UriPartial.Authority);
+            string feed = site + "/update/desktop.json";
             HttpWebRequest req = (HttpWebRequest)WebRequest.Create(feed);
             req.Timeout = 12000;                         // 12 秒还没回应就算了
             string body;
@@ -40,7 +41,7 @@ internal static class Updater
             var u = Regex.Match(body, "\"url\"\\s*:\\s*\"([^\"]+)\"");
             if (!v.Success || !u.Success) return;
             // 只从起始站点本身（协议、主机、端口都一样）下载，别处的地址不认
-            if (new Uri(u.Groups[1].Value).GetLeftPart(UriPartial.Authority) != new Uri(feed).GetLeftPart(UriPartial.Authority)) return;
+            if (new Uri(u.Groups[1].Value).GetLeftPart(UriPartial.Authority) != site) return;
             if (new Version(v.Groups[1].Value) <= Assembly.GetExecutingAssembly().GetName().Version) return;
 
             // 先下载到旁边的 .new；下完了才动正在跑的 exe：改名成 .old，.new 顶上
